@@ -474,7 +474,7 @@ public partial class MainWindow
         switch (action)
         {
             case ConfirmAction.RepairCheck:
-                await InstallOrRepairAsync(repair: true);
+                await InstallOrRepairAsync(isRepair: true);
                 break;
 
             case ConfirmAction.ResetLauncher:
@@ -869,7 +869,7 @@ public partial class MainWindow
                 DriversBytesText.Text = BuildDriversBytesText(doneBytes, totalBytes);
 
             if (DriversEtaText is not null)
-                DriversEtaText.Text = etaSec is null ? string.Empty : $"~{FormatEta(etaSec.Value)}";
+                DriversEtaText.Text = etaSec is null ? string.Empty : $"~{FormatEta(TimeSpan.FromSeconds(etaSec.Value))}";
         });
     }
 
@@ -882,7 +882,7 @@ public partial class MainWindow
     private static string BuildDriversOverlayText(int pct, long doneBytes, long totalBytes, double? etaSec)
     {
         if (totalBytes <= 0) return $"{pct}%";
-        var eta = etaSec is null ? "" : $" • ~{FormatEta(etaSec.Value)}";
+        var eta = etaSec is null ? "" : $" • ~{FormatEta(TimeSpan.FromSeconds(etaSec.Value))}";
         return $"{pct}% • {FormatBytes(doneBytes)}/{FormatBytes(totalBytes)}{eta}";
     }
 
