@@ -321,6 +321,25 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Shows "online / max" from OnlineApiUrl in the badge. Any failure is logged and shows a dash;
+    /// callers do not await it, so it never throws.
+    /// </summary>
+    private async Task RefreshOnlinePlayersBadgeAsync()
+    {
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
+            using var doc = JsonDocument.Parse(await http.GetStringAsync(OnlineApiUrl));
+            OnlinePlayersText.Text = $"Онлайн: {GetInt(doc.RootElement, "online")} / {GetInt(doc.RootElement, "max")}";
+        }
+        catch (Exception ex)
+        {
+            OnlinePlayersText.Text = "Онлайн: —";
+            Log("Онлайн: ошибка API — " + ex.Message);
+        }
+    }
+
 
     private void ShowAlert(string title, string message)
     {
