@@ -463,8 +463,9 @@ namespace ObreRia
 
                     var gtaPathOk = ContentRootDir;
                     BindUiToInstalledContent();
-                    // The pre-launch check is capped at 30 seconds. A timeout throws
-                    // OperationCanceledException, which the catch below reports as error 0x000500.
+                    // The pre-launch check is capped at 30 seconds. A timeout during a request
+                    // throws TaskCanceledException, which the catch below reports as 0x000302;
+                    // one between requests throws OperationCanceledException, reported as 0x000500.
                     using var launchCheckCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                     if (await QuickNeedsUpdateAsync(gtaPathOk, launchCheckCts.Token))
                     {

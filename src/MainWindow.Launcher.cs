@@ -355,8 +355,8 @@ public partial class MainWindow
     /// <summary>
     /// Launcher exceptions keep their own code. Other exceptions are mapped by type, and only then
     /// by keywords in the message. The order matters: TaskCanceledException derives from
-    /// OperationCanceledException, so it is caught by the earlier check and gets fallbackCode, not
-    /// "0x000302".
+    /// OperationCanceledException, so the time-out check comes first and an HttpClient time-out gets
+    /// "0x000302"; any other cancellation gets fallbackCode.
     /// </summary>
     private static string MapExceptionToCode(Exception ex, string fallbackCode)
     {
@@ -369,6 +369,9 @@ public partial class MainWindow
                  : "0xFFFFFF";
         }
 
+        if (ex is TimeoutException || ex is TaskCanceledException)
+            return "0x000302";
+
         if (ex is OperationCanceledException)
             return string.IsNullOrWhiteSpace(fallbackCode) ? "0xFFFFFF" : fallbackCode;
 
@@ -377,9 +380,6 @@ public partial class MainWindow
 
         if (ex is System.Text.Json.JsonException)
             return "0x000350";
-
-        if (ex is TimeoutException || ex is TaskCanceledException)
-            return "0x000302";
 
         if (ex is HttpRequestException || ex is System.Net.WebException || ex is SocketException)
             return "0x000301";
@@ -654,7 +654,7 @@ public partial class MainWindow
     /// <summary>
     /// Runs every *.exe in the "libs" folder next to the launcher, one at a time. Each installer is
     /// awaited before the next one starts. If an installer cannot be started even in the fallback
-    /// mode, the loop stops, but the completion alert is still shown afterwards.
+    /// mode, its error is shown and the method returns without the completion alert.
     /// </summary>
     private async Task InstallDriversAsync()
     {
@@ -786,7 +786,7 @@ public partial class MainWindow
                     catch (Exception ex2)
                     {
                         ShowErrorCode(ex2, "0x000700");
-                        break;
+                        return;
                     }
                 }
 
