@@ -202,25 +202,39 @@ namespace ObreRia
 
         private async void FullClientDownload_Click(object sender, RoutedEventArgs e)
         {
+            if (_isBusy) return;
+
             try
             {
+                EnableUi(false);
                 await InstallFullVersionAsync(_ => { }, CancellationToken.None, resetContentBeforeInstall: false);
             }
             catch (Exception ex)
             {
                 ShowErrorCode(ex, "0x000403");
+            }
+            finally
+            {
+                EnableUi(true);
             }
         }
 
         private async void FullClientDownloadFromSettings_Click(object sender, RoutedEventArgs e)
         {
+            if (_isBusy) return;
+
             try
             {
+                EnableUi(false);
                 await InstallFullVersionAsync(_ => { }, CancellationToken.None, resetContentBeforeInstall: false);
             }
             catch (Exception ex)
             {
                 ShowErrorCode(ex, "0x000403");
+            }
+            finally
+            {
+                EnableUi(true);
             }
         }
 

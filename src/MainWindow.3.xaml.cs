@@ -315,6 +315,7 @@ namespace ObreRia
                 var ms = sw.ElapsedMilliseconds;
                 if (ms - lastUiMs >= 100)
                 {
+                    var deltaSeconds = (ms - lastUiMs) / 1000.0;
                     lastUiMs = ms;
 
                     double? pct = null;
@@ -324,7 +325,6 @@ namespace ObreRia
                     var deltaBytes = readTotal - lastUiBytes;
                     lastUiBytes = readTotal;
 
-                    var deltaSeconds = 0.100;
                     var speed = deltaBytes / deltaSeconds;
 
                     TimeSpan? eta = null;

@@ -113,8 +113,8 @@ namespace ObreRia
         #region Network
         /// <summary>
         /// Checks each manifest file against its size and SHA-256 hash under the target root and
-        /// downloads the ones that differ; any invalid path or post-download hash mismatch throws
-        /// and stops the run.
+        /// downloads the ones that differ; any invalid path, post-download hash mismatch or, in
+        /// verify-only mode, missing or changed file throws and stops the run.
         /// </summary>
         private async Task DownloadFilesAsync(
             Manifest manifest,
@@ -170,10 +170,10 @@ namespace ObreRia
 
                     if (!hashOk)
                     {
-                        // In verify-only mode the first missing or changed file ends the whole
-                        // pass without an error, leaving later files unchecked.
+                        // In verify-only mode the first missing or changed file fails the pass, so
+                        // a damaged install is never taken as verified.
                         if (verifyOnly)
-                            return;
+                            throw new Exception("Hash mismatch: " + item.path);
 
                         downloadedAny = true;
                         SetStatus(BuildOfficialStageText(statusPrefix, item.path));

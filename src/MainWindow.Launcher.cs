@@ -433,7 +433,8 @@ public partial class MainWindow
             UpdatePromptModal.Visibility == Visibility.Visible ||
             LauncherSelfUpdateModal.Visibility == Visibility.Visible ||
             NoInternetModal.Visibility == Visibility.Visible ||
-            ConfirmModal.Visibility == Visibility.Visible)
+            ConfirmModal.Visibility == Visibility.Visible ||
+            DriversModal.Visibility == Visibility.Visible)
         {
             return;
         }

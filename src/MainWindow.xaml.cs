@@ -148,7 +148,7 @@ public partial class MainWindow : Window
     private void HideNoInternetModal()
     {
         NoInternetModal.Visibility = Visibility.Collapsed;
-        if (InstallModal.Visibility == Visibility.Visible || LauncherSettingsModal.Visibility == Visibility.Visible || AlertModal.Visibility == Visibility.Visible || UpdatePromptModal.Visibility == Visibility.Visible || LauncherSelfUpdateModal.Visibility == Visibility.Visible)
+        if (InstallModal.Visibility == Visibility.Visible || LauncherSettingsModal.Visibility == Visibility.Visible || AlertModal.Visibility == Visibility.Visible || UpdatePromptModal.Visibility == Visibility.Visible || LauncherSelfUpdateModal.Visibility == Visibility.Visible || NickModal.Visibility == Visibility.Visible || ConfirmModal.Visibility == Visibility.Visible || DriversModal.Visibility == Visibility.Visible)
             return;
         MainRoot.Effect = null;
     }
@@ -587,6 +587,7 @@ $"echo Установлена новая версия: {echoVer} > \"%~dp0{logFi
         catch
         {
             // проверка в фоне не должна ломать запуск
+            SetStatus("Не удалось проверить файлы клиента.");
         }
     }
 
