@@ -211,7 +211,7 @@ namespace ObreRia
             }
             catch (Exception ex)
             {
-                ShowErrorCode(ex, "0x000403");
+                ShowErrorCode(ex, ErrorCodes.FullClientInstallFailed);
             }
             finally
             {
@@ -230,7 +230,7 @@ namespace ObreRia
             }
             catch (Exception ex)
             {
-                ShowErrorCode(ex, "0x000403");
+                ShowErrorCode(ex, ErrorCodes.FullClientInstallFailed);
             }
             finally
             {
@@ -501,7 +501,7 @@ namespace ObreRia
                 }
                 catch (Exception ex)
                 {
-                    ShowErrorCode(ex, "0x000500");
+                    ShowErrorCode(ex, ErrorCodes.GameStartFailed);
                 }
                 finally
                 {
@@ -769,7 +769,7 @@ namespace ObreRia
             {
                 SetStatus("Ошибка установки.");
                 Log("ERROR: " + ex);
-                ShowErrorCode(ex, "0x000402");
+                ShowErrorCode(ex, ErrorCodes.ClientDownloadFailed);
             }
             finally
             {

@@ -78,7 +78,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             Log("Новости: не удалось открыть ссылку — " + ex.Message);
-            ShowErrorCode("0xFFFFFF");
+            ShowErrorCode(ErrorCodes.Unknown);
         }
     }
     /// <summary>
@@ -366,44 +366,44 @@ public partial class MainWindow
             // fallbackCode.
             return !string.IsNullOrWhiteSpace(launcherSystem.Code)
                  ? launcherSystem.Code
-                 : "0xFFFFFF";
+                 : ErrorCodes.Unknown;
         }
 
         if (ex is TimeoutException || ex is TaskCanceledException)
-            return "0x000302";
+            return ErrorCodes.NetworkTimeout;
 
         if (ex is OperationCanceledException)
-            return string.IsNullOrWhiteSpace(fallbackCode) ? "0xFFFFFF" : fallbackCode;
+            return string.IsNullOrWhiteSpace(fallbackCode) ? ErrorCodes.Unknown : fallbackCode;
 
         if (ex is UnauthorizedAccessException)
-            return "0x000361";
+            return ErrorCodes.AccessDenied;
 
         if (ex is System.Text.Json.JsonException)
-            return "0x000350";
+            return ErrorCodes.JsonParseFailed;
 
         if (ex is HttpRequestException || ex is System.Net.WebException || ex is SocketException)
-            return "0x000301";
+            return ErrorCodes.NetworkRequestFailed;
 
         if (ex is IOException)
-            return "0x000360";
+            return ErrorCodes.FileIoFailed;
 
         // Keyword matching on the message is the last resort. It only runs for exception types not
         // matched above.
         var msg = (ex.Message ?? string.Empty).ToLowerInvariant();
         if (msg.Contains("manifest"))
-            return "0x000400";
+            return ErrorCodes.ManifestDownloadFailed;
         if (msg.Contains("hash mismatch") || msg.Contains("sha") || msg.Contains("checksum"))
-            return "0x000401";
+            return ErrorCodes.ClientCheckFailed;
         if (msg.Contains("download") || msg.Contains("скач"))
-            return "0x000402";
+            return ErrorCodes.ClientDownloadFailed;
 
-        return string.IsNullOrWhiteSpace(fallbackCode) ? "0xFFFFFF" : fallbackCode;
+        return string.IsNullOrWhiteSpace(fallbackCode) ? ErrorCodes.Unknown : fallbackCode;
     }
     private void ShowErrorCode(string code)
     {
         // A blank code is shown as "0xFFFFFF". Any other code is trimmed before it is looked up in
         // ErrorCatalog.
-        var safeCode = string.IsNullOrWhiteSpace(code) ? "0xFFFFFF" : code.Trim();
+        var safeCode = string.IsNullOrWhiteSpace(code) ? ErrorCodes.Unknown : code.Trim();
         var (title, _) = ErrorCatalog.Get(safeCode);
         ShowAlert(title, $"Номер ошибки: {safeCode}");
     }
@@ -521,7 +521,7 @@ public partial class MainWindow
                     else
                     {
                         Log("AUTOSTART ERROR: " + ex);
-                        ShowErrorCode("0xFFFFFF");
+                        ShowErrorCode(ErrorCodes.Unknown);
                     }
                 }
                 break;
@@ -544,7 +544,7 @@ public partial class MainWindow
                     else
                     {
                         Log("AUTOSTART ERROR: " + ex);
-                        ShowErrorCode("0xFFFFFF");
+                        ShowErrorCode(ErrorCodes.Unknown);
                     }
                 }
                 break;
@@ -584,7 +584,7 @@ public partial class MainWindow
     {
         using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
         if (key is null)
-            throw new LauncherSystemException("0x000200", "Не удалось открыть ключ автозапуска.", null);
+            throw new LauncherSystemException(ErrorCodes.AutostartRegistryKeyOpenFailed, "Не удалось открыть ключ автозапуска.", null);
 
         if (!enabled)
         {
@@ -596,7 +596,7 @@ public partial class MainWindow
         // stale autostart entry.
         var exe = Process.GetCurrentProcess().MainModule?.FileName;
         if (string.IsNullOrWhiteSpace(exe) || !File.Exists(exe))
-            throw new LauncherSystemException("0x000201", "Не удалось определить путь к лаунчеру.", null);
+            throw new LauncherSystemException(ErrorCodes.AutostartExePathNotResolved, "Не удалось определить путь к лаунчеру.", null);
 
         // В фоне, чтобы лончер стартовал незаметно
         key.SetValue(AutoStartRegValueName, $"\"{exe}\" --background");
@@ -663,7 +663,7 @@ public partial class MainWindow
         if (!Directory.Exists(driversDir))
         {
             Log("LIBS FOLDER MISSING");
-            ShowErrorCode("0x000100");
+            ShowErrorCode(ErrorCodes.LibsFolderNotFound);
             return;
         }
 
@@ -687,7 +687,7 @@ public partial class MainWindow
         if (all.Length == 0)
         {
             Log("LIBS HAS NO INSTALLERS");
-            ShowErrorCode("0x000101");
+            ShowErrorCode(ErrorCodes.LibsNoInstallers);
             return;
         }
 
@@ -786,7 +786,7 @@ public partial class MainWindow
                     }
                     catch (Exception ex2)
                     {
-                        ShowErrorCode(ex2, "0x000700");
+                        ShowErrorCode(ex2, ErrorCodes.DriversInstallFailed);
                         return;
                     }
                 }
@@ -808,7 +808,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            ShowErrorCode(ex, "0x000700");
+            ShowErrorCode(ex, ErrorCodes.DriversInstallFailed);
         }
         finally
         {

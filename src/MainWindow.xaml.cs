@@ -425,7 +425,7 @@ $"echo Установлена новая версия: {echoVer} > \"%~dp0{logFi
             }
             catch (Exception exRun)
             {
-                ShowErrorCode(exRun, "0x000600");
+                ShowErrorCode(exRun, ErrorCodes.SelfUpdateRunnerFailed);
                 if (LauncherSelfUpdateNowButton != null) LauncherSelfUpdateNowButton.IsEnabled = true;
                 if (LauncherSelfUpdateCloseButton != null) LauncherSelfUpdateCloseButton.IsEnabled = true;
                 return;
