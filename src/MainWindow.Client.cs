@@ -475,13 +475,12 @@ namespace ObreRia
                     EnableUi(false);
                     SetStatus("Проверка файлов клиента перед запуском...");
 
-                    var gtaPathOk = ContentRootDir;
                     BindUiToInstalledContent();
                     // The pre-launch check is capped at 30 seconds. A timeout during a request
                     // throws TaskCanceledException, which the catch below reports as 0x000302;
                     // one between requests throws OperationCanceledException, reported as 0x000500.
                     using var launchCheckCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                    if (await QuickNeedsUpdateAsync(gtaPathOk, launchCheckCts.Token))
+                    if (await QuickNeedsUpdateAsync(ContentRootDir, launchCheckCts.Token))
                     {
                         _needsUpdate = true;
                         UpdatePrimaryButtonState();
@@ -497,7 +496,7 @@ namespace ObreRia
                     if (!string.IsNullOrWhiteSpace(uiNick))
                         TryWriteSampNickname(uiNick);
 
-                    await StartGameAndMonitorAsync(gtaPathOk);
+                    await StartGameAndMonitorAsync(ContentRootDir);
                 }
                 catch (Exception ex)
                 {
@@ -612,8 +611,8 @@ namespace ObreRia
                     return;
                 }
 
-                MainWindow.Manifest libsManifest;
-                MainWindow.Manifest clientManifest;
+                Manifest libsManifest;
+                Manifest clientManifest;
                 long copyBytes;
                 long libsBytes;
                 long clientBytes;
@@ -718,25 +717,25 @@ namespace ObreRia
                         return;
                     }
 
-                    clientManifest = await DownloadManifestAsync(LibsManifestUrl, _cts.Token);
-                    libsManifest   = await DownloadManifestAsync(ClientManifestUrl, _cts.Token);
+                    libsManifest   = await DownloadManifestAsync(LibsManifestUrl, _cts.Token);
+                    clientManifest = await DownloadManifestAsync(ClientManifestUrl, _cts.Token);
 
                     libsBytes   = MissingRequiredLibraries(targetPath)
-                        ? await CalculateManifestWorkBytesAsync(clientManifest, targetPath, _cts.Token)
+                        ? await CalculateManifestWorkBytesAsync(libsManifest, targetPath, _cts.Token)
                         : 0L;
-                    clientBytes = await CalculateManifestWorkBytesAsync(libsManifest, targetPath, _cts.Token);
+                    clientBytes = await CalculateManifestWorkBytesAsync(clientManifest, targetPath, _cts.Token);
 
                     BeginInstallProgressSession(libsBytes + clientBytes);
 
                     await EnsureRequiredLibrariesAsync(
                         http,
                         _cts.Token,
-                        clientManifest,
+                        libsManifest,
                         offset: 0,
                         baseForHashCheck: targetPath);
 
                     await SyncManifestToDirectoryAsync(
-                        libsManifest,
+                        clientManifest,
                         targetPath,
                         http,
                         _cts.Token,
