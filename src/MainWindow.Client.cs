@@ -1,20 +1,13 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
-using Microsoft.Win32;
-using WpfColor = System.Windows.Media.Color;
-using WpfColors = System.Windows.Media.Colors;
-using WpfUri = System.Uri;
 
 namespace ObreRia
 {

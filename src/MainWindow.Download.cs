@@ -1,34 +1,12 @@
-using Microsoft.Win32;
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using MediaBrushes = System.Windows.Media.Brushes;
 using System.Windows.Threading;
-using WpfBindingMode = System.Windows.Data.BindingMode;
-using WpfBrush = System.Windows.Media.Brush;
-using System.Windows.Data;
-using WpfBrushes = System.Windows.Media.Brushes;
 using MsColor = System.Drawing.Color;
-using MsIcon = System.Drawing.Icon;
-using MsKeys = System.Windows.Forms.Keys;
 using MsForms = System.Windows.Forms;
-using ChipPack = System.Windows.Shapes.Rectangle;
-using Timer = System.Threading.Timer;
 
 namespace ObreRia
 {

@@ -1,28 +1,16 @@
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Collections.Concurrent;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Windows.Controls.Primitives;
-using WinDrawing = System.Drawing;
 using WinForms = System.Windows.Forms;
-using Wpf = System.Windows;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace ObreRia;
 
