@@ -654,7 +654,7 @@ public partial class MainWindow
     /// </summary>
     private async Task InstallDriversAsync()
     {
-        var driversDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libs");
+        var driversDir = Path.Combine(LauncherBaseDir, "libs");
         if (!Directory.Exists(driversDir))
         {
             Log("LIBS FOLDER MISSING");

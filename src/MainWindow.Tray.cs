@@ -263,7 +263,7 @@ namespace ObreRia
 
             long? total = resp.Content.Headers.ContentLength;
 
-            Directory.CreateDirectory(Path.GetDirectoryName(targetPath) ?? AppContext.BaseDirectory);
+            Directory.CreateDirectory(Path.GetDirectoryName(targetPath) ?? LauncherBaseDir);
 
             await using var input = await resp.Content.ReadAsStreamAsync(ct);
             await using var output = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);

@@ -38,9 +38,8 @@ public partial class MainWindow : Window
 
     private async Task RunResumeChecksAsync()
     {
-        var ok = await HasInternetAsync();
-        _internetOk = ok;
-        if (!ok)
+        _internetOk = await HasInternetAsync();
+        if (!_internetOk)
         {
             ShowNoInternetModal();
             return;
@@ -360,8 +359,7 @@ $"Текущая версия: {currentDisplay}\r\nДоступная верси
                 setupUrl = "https://launcher-files.example/launcher/Launcher_Update.exe";
             }
 
-            var exePath = AppContext.BaseDirectory;
-            var updatesDir = Path.Combine(exePath, "updates");
+            var updatesDir = Path.Combine(LauncherBaseDir, "updates");
             Directory.CreateDirectory(updatesDir);
 
             var setupLocal = Path.Combine(updatesDir, "ObreRia_Update.exe");
