@@ -212,23 +212,9 @@ namespace ObreRia
             }
         }
 
-        private async void FullClientDownloadFromSettings_Click(object sender, RoutedEventArgs e)
+        private void FullClientDownloadFromSettings_Click(object sender, RoutedEventArgs e)
         {
-            if (_isBusy) return;
-
-            try
-            {
-                EnableUi(false);
-                await InstallFullVersionAsync(_ => { }, CancellationToken.None, resetContentBeforeInstall: false);
-            }
-            catch (Exception ex)
-            {
-                ShowErrorCode(ex, ErrorCodes.FullClientInstallFailed);
-            }
-            finally
-            {
-                EnableUi(true);
-            }
+            FullClientDownload_Click(sender, e);
         }
 
 
